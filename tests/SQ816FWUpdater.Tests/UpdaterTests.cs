@@ -53,9 +53,7 @@ namespace SQ816FWUpdater.Tests
         [Fact]
         public void FlashingRunsTheToolToTheEnd()
         {
-            var dir = Path.Combine(Path.GetTempPath(), "fw update " + Guid.NewGuid());
-            Directory.CreateDirectory(dir);
-            var firmware = Path.Combine(dir, "SQ816 firmware.hex");
+            var firmware = Path.Combine(Path.GetTempPath(), "SQ816 firmware " + Guid.NewGuid() + ".hex");
             File.WriteAllBytes(firmware, new Byte[1000]);
             try
             {
@@ -74,7 +72,7 @@ namespace SQ816FWUpdater.Tests
             }
             finally
             {
-                Directory.Delete(dir, true);
+                File.Delete(firmware);
             }
         }
     }
