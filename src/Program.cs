@@ -464,6 +464,9 @@ namespace SQ816FWUpdater
 
         private void Flash()
         {
+            if (!toolRun.IsCompleted)
+                return;
+
             if (!IsDeviceConnected)
             {
                 Status = "Device not connected...";
@@ -479,12 +482,18 @@ namespace SQ816FWUpdater
 
         private void RedetectDevice()
         {
+            if (!toolRun.IsCompleted)
+                return;
+
             IsDeviceConnected = false;
             connectionStringState = 0;
 
             HitDevice("Detecting", CheckConnectionString, () => { },
                       "-ver", "-vid", App.vid, "-pid", App.pid);
         }
+
+        // the tool's run in progress: one at a time, as they share the output and parser state
+        private Task toolRun = Task.CompletedTask;
 
         private void HitDevice(String operation,
                                Func<String, Boolean?> handleLine,
@@ -494,11 +503,12 @@ namespace SQ816FWUpdater
             Status = String.Format("{0} device...", operation);
             ToolOutput = "";
 
-            new Task(() =>
+            (toolRun = new Task(() =>
                 {
                     var proc = CreateFirmwareProcess(args);
                     if (proc.Run())
                     {
+                        proc.StdErr.ReadToEndAsync(); // not shown, but read so the tool never blocks on it
                         Boolean? result = null;
 
                         while (result == null)
@@ -515,8 +525,8 @@ namespace SQ816FWUpdater
                             result = handleLine(line);
                         }
 
-                        proc.Proc.WaitForExit();
                         ToolOutput += proc.StdOut.ReadToEnd();
+                        proc.Proc.WaitForExit();
 
                         if (result == true && proc.ExitCode == 0)
                             Status = String.Format("{0} completed successfully!", operation);
@@ -529,7 +539,7 @@ namespace SQ816FWUpdater
                         Status = "An error occurred when trying to run the firmware update tool.";
                         failure();
                     }
-                }).Start();
+                })).Start();
         }
         #endregion
 
