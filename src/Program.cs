@@ -584,7 +584,7 @@ namespace SQ816FWUpdater
                         if (!match2.Success || match2.Groups.Count != 2)
                             return false;
 
-                        var bootState = match2.Groups[1].Value.ToString().ToLowerInvariant();
+                        var bootState = match2.Groups[1].Value.ToLowerInvariant();
                         switch (bootState)
                         {
                             case "done.":
