@@ -563,14 +563,14 @@ namespace SQ816FWUpdater
             {
                 case 0:
                     {
-                        var match1 = firstLine_ver.Match(stdout);
-                        if (!match1.Success)
+                        var match = firstLine_ver.Match(stdout);
+                        if (!match.Success)
                             ToolOutput += "fw_update version string not found\r\n";
-                        else if (match1.Groups.Count != 2)
+                        else if (match.Groups.Count != 2)
                             ToolOutput += "invalid return for fw regex\r\n";
                         else
                         {
-                            versionFWUpdate = match1.Groups[1].Value;
+                            versionFWUpdate = match.Groups[1].Value;
                             connectionStringState = 1;
                             return null;
                         }
@@ -580,11 +580,11 @@ namespace SQ816FWUpdater
 
                 case 1:
                     {
-                        var match2 = bootLoader_ver.Match(stdout);
-                        if (!match2.Success || match2.Groups.Count != 2)
+                        var match = bootLoader_ver.Match(stdout);
+                        if (!match.Success || match.Groups.Count != 2)
                             return false;
 
-                        var bootState = match2.Groups[1].Value.ToLowerInvariant();
+                        var bootState = match.Groups[1].Value.ToLowerInvariant();
                         switch (bootState)
                         {
                             case "done.":
@@ -599,11 +599,11 @@ namespace SQ816FWUpdater
 
                 case 2:
                     {
-                        var match2 = bootLoadVer_ver.Match(stdout);
-                        if (!match2.Success || match2.Groups.Count != 2)
+                        var match = bootLoadVer_ver.Match(stdout);
+                        if (!match.Success || match.Groups.Count != 2)
                             return false;
 
-                        versionBootLoader = match2.Groups[1].Value;
+                        versionBootLoader = match.Groups[1].Value;
                         IsDeviceConnected = true;
                         return true;
                     }
