@@ -230,7 +230,7 @@ namespace SQ816FWUpdater
     }
     #endregion
 
-    #region SMExtensions
+    #region Extensions
     static class extensions
     {
         public static IEnumerable<T> Prepend<T>(this IEnumerable<T> remainder,
